@@ -32,10 +32,10 @@ public static class ScreenTileCodec
             throw new ArgumentOutOfRangeException(nameof(delta), "Grid exceeds MaxGridCells.");
         }
         // Only an upper bound here; duplicate positions are not rejected on encode, though
-        // TryDecode refuses them.
-        if (delta.Tiles.Count > delta.Columns * delta.Rows)
+        // TryDecode refuses them. The count field is a ushort, so a full 256 × 256 grid is refused.
+        if (delta.Tiles.Count > delta.Columns * delta.Rows || delta.Tiles.Count > ushort.MaxValue)
         {
-            throw new ArgumentOutOfRangeException(nameof(delta), "More tiles than grid cells.");
+            throw new ArgumentOutOfRangeException(nameof(delta), "More tiles than grid cells or the ushort count holds.");
         }
 
         // Sized as long so many large tiles cannot wrap; e.g. two tiles of 100 bytes give 8 + 2 ×
@@ -65,7 +65,7 @@ public static class ScreenTileCodec
         BinaryPrimitives.WriteUInt16LittleEndian(span, (ushort)delta.TileSize);
         BinaryPrimitives.WriteUInt16LittleEndian(span[2..], (ushort)delta.Columns);
         BinaryPrimitives.WriteUInt16LittleEndian(span[4..], (ushort)delta.Rows);
-        // Tile count fits a ushort because it is bounded by cells, which is at most MaxGridCells.
+        // Tile count fits a ushort because it was checked against ushort.MaxValue above.
         BinaryPrimitives.WriteUInt16LittleEndian(span[6..], (ushort)delta.Tiles.Count);
         int offset = HeaderLength;
         foreach (ScreenTile tile in delta.Tiles)
