@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Security.Cryptography;
+using System.Text.Json;
 using Xunit;
 
 namespace RemoteDesktop.Tests;
@@ -71,7 +72,7 @@ public sealed class UpdateManifestSecurityTests
         string json = UpdateManifestSecurity.Serialize(Sign(privateKey));
 
         var unknown = Assert.Throws<InvalidDataException>(() => ParsePinned("{\"Extra\": 1," + json.TrimStart()[1..]));
-        Assert.IsType<System.Text.Json.JsonException>(unknown.InnerException);
+        Assert.IsType<JsonException>(unknown.InnerException);
         var oversized = Assert.Throws<InvalidDataException>(
             () => ParsePinned(json + new string(' ', UpdateManifestSecurity.MaximumManifestBytes)));
         Assert.Equal("The update manifest is empty or too large.", oversized.Message);
