@@ -99,7 +99,7 @@ public static class UpdateManifestSecurity
         };
         // The same shape rules used on verification, so a manifest this method signs also passes
         // TryVerify's shape step.
-        if (!TryValidateShape(manifest, out var _, out var shapeError))
+        if (!TryValidateShape(manifest, out _, out var shapeError))
         {
             throw new ArgumentException(shapeError);
         }
@@ -325,7 +325,7 @@ public static class UpdateManifestSecurity
         // one version has one signed spelling; all four parts are required.
         if (manifest.Version.Length is <= 0 or > 64 ||
             !Version.TryParse(manifest.Version, out version) ||
-            version!.Build < 0 ||
+            version.Build < 0 ||
             version.Revision < 0 ||
             !string.Equals(manifest.Version, version.ToString(), StringComparison.Ordinal))
         {
