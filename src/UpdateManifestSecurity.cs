@@ -277,7 +277,7 @@ public static class UpdateManifestSecurity
         }
         using Stream stream = typeof(UpdateManifestSecurity).Assembly.GetManifestResourceStream(resourceName)
             ?? throw new InvalidOperationException("The embedded update signing public key cannot be read.");
-        using var reader = new StreamReader(stream, Encoding.ASCII, false, bufferSize: -1, leaveOpen: false);
+        using var reader = new StreamReader(stream, Encoding.ASCII, detectEncodingFromByteOrderMarks: false);
         string pem = reader.ReadToEnd();
 
         // Disposed on import failure; on success the caller owns and must dispose the returned
